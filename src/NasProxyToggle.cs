@@ -19,11 +19,7 @@ internal static class NasProxyToggle
 {
     private static readonly string Host = Environment.GetEnvironmentVariable("NAS_PROXY_HOST") ?? "192.168.1.87";
     private const int Port = 7890;
-    /// <summary>
-    /// The port appears here as a literal, so keep it equal to Port or the probe and the saved
-    /// server will differ.
-    /// </summary>
-    private static readonly string Proxy = Host + ":7890";
+    private static readonly string Proxy = Host + ":" + Port;
     private const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
 
     [DllImport("wininet.dll", SetLastError = true)]
